@@ -161,7 +161,7 @@ namespace STEMhl7Converter
         // String array to hold STEMvision assay IDs
         static private string[] ASSAY_IDS = {
             "HCB7D",
-            "HCD14D",
+            "HCB14D",
             "HCB14DNOEPO",
             "",
             "HBM14D",
