@@ -280,7 +280,7 @@ namespace STEMhl7Converter
 
             // Every path overwrites this value: try sets NO_ERROR or SEND_ERROR, and each catch
             // sets its own code.
-            int hl7_error_code = 0; // Optimistic assumption: no error !
+            int hl7_error_code = (int)HL7Status.NO_ERROR; // Optimistic assumption: no error !
 
             // Declare TcpClient and NetworkStream variables
             TcpClient client = null;
