@@ -90,8 +90,7 @@ namespace STEMhl7Converter
     };
 
     /// <summary>
-    /// The layout must match the native server-info struct. userName and password take their size
-    /// from STEMreportData.strLength, which has the same value, 50.
+    /// The layout must match the native server-info struct.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
     public struct STEMserverInfo
@@ -106,11 +105,11 @@ namespace STEMhl7Converter
         public int portNumber;
 
         // Server User Name
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = STEMreportData.strLength)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = STEMserverInfo.strLength)]
         public string userName;
 
         // Server Password
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = STEMreportData.strLength)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = STEMserverInfo.strLength)]
         public string password;
     };
 
