@@ -137,7 +137,7 @@ namespace STEMhl7Converter
         /// <summary>
         /// Same as OBX_SEGMENT except the value type is CE (coded entry) instead of NM (numeric).
         /// </summary>
-        private const string OBX_SEGMENT2 = "OBX|{0}|CE|{1}||{2}|{3}|";
+        private const string OBX_CE_SEGMENT = "OBX|{0}|CE|{1}||{2}|{3}|";
 
         // Battery Code
         private const string BATTERY_CODE = "{0}^{1}^STEMvision";
@@ -415,7 +415,7 @@ namespace STEMhl7Converter
             {
                 // This produces, for example, OBX|6|CE|ManuallyModified^Manually Modified
                 // Result^STEMvision||Y|| with an empty unit field.
-                return String.Format(OBX_SEGMENT2, idx, getObservationID(observationID, observationDesc), value, unit);
+                return String.Format(OBX_CE_SEGMENT, idx, getObservationID(observationID, observationDesc), value, unit);
             }
             else
             {
