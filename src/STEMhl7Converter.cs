@@ -199,7 +199,6 @@ namespace STEMhl7Converter
         public STEMhl7Converter()
         {
             // No per-instance state exists; all message building uses static members.
-            return;
         }
 
         // Function to compose a complete HL7 message string
